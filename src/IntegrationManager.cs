@@ -409,7 +409,6 @@ namespace DALTATO.Integration
                 httpRequestMessage.Headers.Add("actionBy", AppBranchProperties.CurrentUserCode.ToString());
                 httpRequestMessage.Headers.Add("countryCode", AppBranchProperties.BranchCountryCode);
                 httpRequestMessage.Headers.Add("HasWhatsAppService", (!string.IsNullOrEmpty(AppBranchProperties.HasWhatsAppService) && Convert.ToBoolean(EncryptionManager.Decrypt(AppBranchProperties.HasWhatsAppService))).ToString());
-                httpRequestMessage.Headers.Add("winUserName", clientWinUserName);
                 httpRequestMessage.Headers.Add("_menuCodeSessionName", HttpContext.Current.Session?[_menuCodeSessionName]?.ToString() ?? "0");
                 httpRequestMessage.Headers.Add("AuditingDataEnabled", AppBranchProperties.AuditingDataEnabled);
                 httpRequestMessage.Headers.Add("BranchId", AppBranchProperties.SelectedBranch.BranchId.GetValueOrDefault().ToString());
