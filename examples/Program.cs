@@ -59,7 +59,11 @@ namespace Example
 
         private static T Print<T>(string call, Task<WebApiResponse<T>> task)
         {
-            var response = task.GetAwaiter().GetResult() ?? throw new InvalidOperationException(call + ": no answer from the microservice");
+            var response = task.GetAwaiter().GetResult();
+            if (response.StatusCode == 0)
+            {
+                throw new InvalidOperationException(call + ": no answer from the microservice: " + response.Message);
+            }
             Console.WriteLine($"{call}: IsSucceded={response.IsSucceded} StatusCode={response.StatusCode} Message={response.Message} Response={JsonConvert.SerializeObject(response.Response)}");
             return response.Response;
         }

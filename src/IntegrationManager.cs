@@ -245,9 +245,13 @@ namespace DALTATO.Integration
                             result.Response = JsonConvert.DeserializeObject<TOutput>(data);
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-
+                        if (response.IsSuccessStatusCode)
+                        {
+                            result.IsSucceded = false;
+                            result.Message = ex.Message;
+                        }
                     }
                     #endregion
 
@@ -260,12 +264,17 @@ namespace DALTATO.Integration
                     {
                         return HandleNotSuccessResult(throwException, data, result);
                     }
+                    return result;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    if (throwException)
+                    {
+                        throw;
+                    }
+                    return new WebApiResponse<TOutput> { IsSucceded = false, Message = ex.Message };
                 }
             }
-            return null;
         }
 
         private static WebApiResponse<TOutput> HandleNotSuccessResult<TOutput>(bool throwException, string data,

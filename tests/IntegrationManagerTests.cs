@@ -291,6 +291,11 @@ public class IntegrationManagerTests
         Assert.False(conflict.IsSucceded);
         Assert.Equal(HttpStatusCode.Conflict, conflict.StatusCode);
         Assert.Equal(ValidationMessageRes.ThisRecordIsrelatedtoAnotherData, conflict.Message);
+
+        var badUrl = await Manager.Get<Customer>("not a url", "errors", 1);
+        Assert.False(badUrl.IsSucceded);
+        Assert.StartsWith("Invalid URI", badUrl.Message);
+        await Assert.ThrowsAsync<UriFormatException>(() => Manager.Get<Customer>("not a url", "errors", 1, throwException: true));
     }
 
     [Fact]
