@@ -198,18 +198,18 @@ namespace DALTATO.Integration
                     }
 
                     var httpRequestMessage = isSetRequestHeaderAndParameters ? SetRequestHeaderAndParameters<TOutput, TInput>(verb, microServiceUrl, endPoint, client, credentials, headersDictionary) : null;
-                    var jsonConvert = new StringContent(JsonConvert.SerializeObject(input), Encoding.UTF8, "application/json");
+                    var jsonContent = new StringContent(JsonConvert.SerializeObject(input), Encoding.UTF8, "application/json");
                     var response = verb switch
                     {
                         _ when verb == HttpMethod.Get => await client.GetAsync(endPoint),
-                        _ when verb == HttpMethod.Post => isSetRequestHeaderAndParameters ? await AssignHttpRequestMessageContent() : await client.PostAsync(endPoint, jsonConvert),
-                        _ when verb == HttpMethod.Put => isSetRequestHeaderAndParameters ? await AssignHttpRequestMessageContent() : await client.PutAsync(endPoint, jsonConvert),
+                        _ when verb == HttpMethod.Post => isSetRequestHeaderAndParameters ? await AssignHttpRequestMessageContent() : await client.PostAsync(endPoint, jsonContent),
+                        _ when verb == HttpMethod.Put => isSetRequestHeaderAndParameters ? await AssignHttpRequestMessageContent() : await client.PutAsync(endPoint, jsonContent),
                         _ when verb == HttpMethod.Delete => isSetRequestHeaderAndParameters ? await AssignHttpRequestMessageContent() : await client.DeleteAsync(endPoint),
                         _ => throw new ArgumentOutOfRangeException(nameof(verb), verb, null)
                     };
                     async Task<HttpResponseMessage> AssignHttpRequestMessageContent()
                     {
-                        httpRequestMessage.Content = jsonConvert;
+                        httpRequestMessage.Content = jsonContent;
                         return await client.SendAsync(httpRequestMessage);
                     }
 
