@@ -289,7 +289,7 @@ namespace DALTATO.Integration
                 }
 
                 result.Message = string.Join("<br/>", fluentValidationResult.Errors.Select(x => string.Join("<br/>", x.Value)));
-                result.ErrorData = fluentValidationResult.Errors.ToDictionary(x => x.Key, x => string.Join("<br/>", x.Value)).ToDictionary(pair => pair.Key, pair => pair.Value);
+                result.ErrorData = fluentValidationResult.Errors.ToDictionary(x => x.Key, x => string.Join("<br/>", x.Value));
                 return result;
             }
             catch (Exception)
