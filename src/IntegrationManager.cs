@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using Models.Base.Resources;
 using BLL.Base;
 using System.Configuration;
-using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using System.Linq;
 using System.Web;
@@ -19,7 +18,6 @@ using DALTATOWeb.Helper;
 using System.Threading;
 using System.IO;
 using NodaTime.TimeZones;
-using System.Runtime.ConstrainedExecution;
 
 namespace DALTATO.Integration
 {
